@@ -1,0 +1,7 @@
+namespace Common.ServiceInfrastructure.ConfigurationParts
+{
+    public interface ISearchConfiguration : IServiceDiscoveryConfiguration
+    {
+        string OmniSearchAliasName { get; }
+    }
+}

@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+
+namespace Common.ServiceInfrastructure
+{
+    public sealed class CustomJsonSerializer : JsonSerializer
+    {
+        public CustomJsonSerializer()
+        {
+            this.ContractResolver = new DefaultContractResolver();
+            this.Formatting = Newtonsoft.Json.Formatting.Indented;
+        }
+    }
+}

@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Common.ServiceInfrastructure.ConfigurationParts;
+using Newtonsoft.Json;
+
+namespace Common.ServiceInfrastructure.Service
+{
+    public class ServiceQueryRunner
+    {
+        private readonly ServiceFinder _serviceFinder;
+        public ServiceQueryRunner(IServiceDiscoveryConfiguration configuration)
+        {
+            _serviceFinder = new ServiceFinder(configuration);
+        }
+
+        public async Task<TResult> GetResultFromService<TResult>(string serviceName, string routeName,
+            string methodName, string parameter1, string parameter2 = null) where TResult : class
+        {
+            var jsonResponse = await GetRawResultFromService(serviceName, routeName, methodName, parameter1, parameter2);
+            var value = JsonConvert.DeserializeObject<TResult>(jsonResponse);
+
+            return value;
+        }
+
+        public async Task<int> GetIntResultFromService(string serviceName, string routeName,
+            string methodName, string parameter1, string parameter2 = null)
+        {
+            var jsonResponse = await GetRawResultFromService(serviceName, routeName, methodName, parameter1, parameter2);
+            var value = JsonConvert.DeserializeObject<int>(jsonResponse);
+
+            return value;
+        }
+
+        private async Task<string> GetRawResultFromService(string serviceName, string routeName,
+            string methodName, string parameter1, string parameter2)
+        {
+            string jsonResponse;
+
+            var serviceUri = await _serviceFinder.GetServiceUri(serviceName);
+
+            var httpClient = new HttpClient();
+            httpClient.BaseAddress = serviceUri;
+            httpClient.MaxResponseContentBufferSize = 256000;
+            var uriBuilder = new UriBuilder(serviceUri)
+                .WithPathSegment(routeName)
+                .WithPathSegment(methodName);
+
+            if (!string.IsNullOrEmpty(parameter1))
+            {
+                uriBuilder = uriBuilder.WithPathSegment(parameter1);
+            }
+
+            if (!string.IsNullOrEmpty(parameter2))
+            {
+                uriBuilder = uriBuilder.WithPathSegment(parameter2);
+            }
+
+            var response = await httpClient.GetAsync(uriBuilder.Uri);
+            response.EnsureSuccessStatusCode();
+
+            jsonResponse = await response.Content.ReadAsStringAsync();
+
+            return jsonResponse;
+        }
+
+        public async Task<List<TResult>> GetEnumerableResultFromService<TResult>(string serviceName, string routeName,
+            string methodName, string parameter1, string parameter2 = null) where TResult : class
+        {
+            var jsonResponse = await GetRawResultFromService(serviceName, routeName, methodName, parameter1, parameter2);
+            var value = JsonConvert.DeserializeObject<List<TResult>>(jsonResponse);
+
+            return value;
+        }
+
+        public async Task<TResult> GetResultFromServiceWithComplexParameters<TResult>(string serviceName, string routeName,
+            string content)
+        {
+            return await GetResultFromServiceWithComplexParameters<TResult>(serviceName, routeName, "GET", content);
+        }
+
+
+        public async Task<TResult> GetResultFromServiceWithComplexParameters<TResult>(string serviceName, string routeName, string methodName,
+            string content)
+        {
+            var serviceUri = await _serviceFinder.GetServiceUri(serviceName);
+
+            var httpClient = new HttpClient();
+            httpClient.BaseAddress = serviceUri;
+            httpClient.MaxResponseContentBufferSize = 256000;
+            var uriBuilder = new UriBuilder(serviceUri)
+                .WithPathSegment(routeName)
+                .WithPathSegment(methodName);
+
+            var contentWrapper = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(content));
+            contentWrapper.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+
+            var response = await httpClient.PostAsync(uriBuilder.Uri, contentWrapper);
+            response.EnsureSuccessStatusCode();
+
+            var byteArray = await response.Content.ReadAsStringAsync();
+
+            var value = JsonConvert.DeserializeObject<TResult>(byteArray);
+
+            return value;
+        }
+
+    }
+}
