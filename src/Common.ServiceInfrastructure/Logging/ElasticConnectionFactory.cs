@@ -9,7 +9,6 @@ namespace Common.ServiceInfrastructure.Logging
         {
             return
                 new ConnectionSettings(elasticSearchUri)
-                    .DefaultTypeNameInferrer(p => p.FullName) //this is required for pocos to match their types when saving 
                     .DefaultFieldNameInferrer(p => p); //this is so the fields of the pocos are mapped with same name as in the class as default. I.e withouth this singleLetterName gets mapped as single_letter_name
         }
     }

@@ -24,19 +24,19 @@ namespace Common.ServiceInfrastructure.Search
             var elastic = new ElasticClient(_connectionSettings);
             var indexName = typeof (T).Name.Underscore().Dasherize();
 
-            IExistsResponse indexInformation = null;
+            ExistsResponse indexInformation = null;
 
             //this is here because if this index doesn't exist, it will throw exception that doesn't seem to be able to catch
             try
             {
-                indexInformation = elastic.IndexExists(new IndexExistsRequest(indices: Indices.Parse(indexName)));
+                indexInformation = elastic.Indices.Exists(new IndexExistsRequest(index: Indices.Parse(indexName)));
             }
             catch {}
 
             if (indexInformation == null || !indexInformation.Exists)
             {
                 await
-                    elastic.CreateIndexAsync(
+                    elastic.Indices.CreateAsync(
                         index: indexName,
                         selector:
                             index =>
@@ -46,12 +46,12 @@ namespace Common.ServiceInfrastructure.Search
 
             var indexAliasInformation =
                 await
-                    elastic.AliasExistsAsync(
-                        new AliasExistsRequest(indices: Indices.Parse(indexName), name: Names.Parse(_groupNameAlias)));
+                    elastic.Indices.AliasExistsAsync(
+                        new AliasExistsRequest(index: Indices.Parse(indexName), name: Names.Parse(_groupNameAlias)));
 
             if (!indexAliasInformation.Exists)
             {
-                await elastic.AliasAsync(a => a.Add(add => add.Index(indexName).Alias(_groupNameAlias)));
+                await elastic.Indices.BulkAliasAsync(a => a.Add(add => add.Index(indexName).Alias(_groupNameAlias)));
             }
 
             await
@@ -70,8 +70,7 @@ namespace Common.ServiceInfrastructure.Search
             var result = await
                 elastic.SearchAsync<T>(
                     s =>
-                        s.Type(typeName)
-                            .Index(indexName)
+                        s.Index(indexName)
                             .Query(q => q.Ids(i => i.Values(id))));
 
             var value = result.Hits.FirstOrDefault()?.Source;

@@ -53,9 +53,9 @@ namespace Common.ServiceInfrastructure.Logging
             {
                 var source = hit.Source;
                 var index = hit.Index.Humanize();
-                var type = hit.Type; //FullName
-                var eventType = _typeFinder.GetTypeFromFullName(type);
-                var json = JObject.Parse(source.ToString());
+                var type = hit.Index; //EventLogger names each index after its event type's Name
+                var eventType = _typeFinder.FindType(t => t.Name.Underscore().Dasherize() == type);
+                var json = JObject.FromObject(source);
                 var html = json.ToHTML(index, header: eventType.GetTypeInfo(), headerTagPropertyName: headerTagPropertyName);
                 events.Add(html);
             }

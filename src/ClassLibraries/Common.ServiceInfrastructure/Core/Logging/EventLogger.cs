@@ -24,10 +24,10 @@ namespace Common.ServiceInfrastructure.Logging
 
             var indexName = typeof(TEvent).Name.Underscore().Dasherize();
 
-            IExistsResponse indexExistsResponse = null;
+            ExistsResponse indexExistsResponse = null;
             try
             {
-                indexExistsResponse = client.IndexExists(new IndexExistsRequest(Indices.Parse(indexName)));
+                indexExistsResponse = client.Indices.Exists(new IndexExistsRequest(Indices.Parse(indexName)));
             }
             catch
             {
@@ -35,15 +35,15 @@ namespace Common.ServiceInfrastructure.Logging
 
             if (indexExistsResponse == null || !indexExistsResponse.Exists)
             {
-                await client.CreateIndexAsync(indexName, index => index
+                await client.Indices.CreateAsync(indexName, index => index
                     .Index(indexName)
                     .Mappings(ms => ms.Map<TEvent>(x => x.AutoMap())));
             }
 
-            if ((await client.AliasExistsAsync(new AliasExistsRequest(Indices.Parse(indexName), Names.Parse(_groupNameAlias))))
+            if ((await client.Indices.AliasExistsAsync(new AliasExistsRequest(Indices.Parse(indexName), Names.Parse(_groupNameAlias))))
                 .Exists == false)
             {
-                await client.AliasAsync(a => a.Add(add => add
+                await client.Indices.BulkAliasAsync(a => a.Add(add => add
                     .Index(indexName)
                     .Alias(_groupNameAlias)));
             }
