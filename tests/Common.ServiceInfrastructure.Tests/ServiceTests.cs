@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Common.ServiceInfrastructure.Service;
+using StandIn;
 using Xunit;
 
 namespace Common.ServiceInfrastructure.Tests
@@ -36,11 +37,12 @@ namespace Common.ServiceInfrastructure.Tests
         [Fact]
         public async Task ProcessorRegistrar_PassesItsTTLUntilDeregistered()
         {
-            using (var service = new TestService("unused"))
+            using (var host = new StandInHost(StandInHost.FreeLoopbackAddress()))
             {
+                host.Start();
                 var registrar = new ProcessorRegistrar(new ProcessorConfiguration
                 {
-                    ConsulUri = service.Host.Address,
+                    ConsulUri = host.Address,
                     ProcessorName = "invoicer",
                     ProcessorVersion = "1.0",
                     TimeToLive = TimeSpan.FromSeconds(10)

@@ -9,7 +9,7 @@ using StandIn;
 
 namespace Common.ServiceInfrastructure.Tests
 {
-    // A stand-in host and a small HTTP service registered with it: the service records each request
+    // A stand-in host and a small HTTP service with its registrar: the service records each request
     // and answers with the status and reply that the test sets.
     internal class TestService : IDisposable
     {
