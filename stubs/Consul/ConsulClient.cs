@@ -11,7 +11,7 @@ namespace Consul
 {
     public class ConsulClientConfiguration
     {
-        public Uri Address { get; set; } = new Uri("http://127.0.0.1:8500/");
+        public Uri Address { get; set; }
     }
 
     public class ConsulClient : IDisposable
