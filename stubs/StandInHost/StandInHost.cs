@@ -186,12 +186,12 @@ namespace StandIn
 
         private (int, string) IndexDocument(string index, string id, JObject source)
         {
-            if (!_indices.ContainsKey(index))
+            if (!_indices.TryGetValue(index, out var stored))
             {
-                _indices[index] = new Index(null);
+                _indices[index] = stored = new Index(null);
             }
-            var result = _indices[index].Documents.ContainsKey(id) ? "updated" : "created";
-            _indices[index].Documents[id] = source;
+            var result = stored.Documents.ContainsKey(id) ? "updated" : "created";
+            stored.Documents[id] = source;
             return (result == "created" ? 201 : 200,
                 new JObject { ["_index"] = index, ["_type"] = "_doc", ["_id"] = id, ["result"] = result }.ToString());
         }
@@ -206,7 +206,7 @@ namespace StandIn
 
             Func<string, JObject, bool> matches;
             var term = body.SelectToken("query.term") as JObject;
-            var ids = body.SelectToken("query.ids.values");
+            var ids = body.SelectToken("query.ids.values")?.Values<string>().ToHashSet();
             if (term != null)
             {
                 var field = term.Properties().First();
@@ -215,7 +215,7 @@ namespace StandIn
             }
             else if (ids != null)
             {
-                matches = (id, source) => ids.Values<string>().Contains(id);
+                matches = (id, source) => ids.Contains(id);
             }
             else
             {
