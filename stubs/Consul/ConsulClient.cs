@@ -24,12 +24,12 @@ namespace Consul
             configure(configuration);
             _httpClient = new HttpClient { BaseAddress = configuration.Address };
             Agent = new Agent(_httpClient);
-            Catalog = new Catalog(_httpClient);
+            Health = new Health(_httpClient);
         }
 
         public Agent Agent { get; }
 
-        public Catalog Catalog { get; }
+        public Health Health { get; }
 
         public void Dispose()
         {
@@ -93,24 +93,25 @@ namespace Consul
         }
     }
 
-    public class Catalog
+    public class Health
     {
         private readonly HttpClient _httpClient;
 
-        internal Catalog(HttpClient httpClient)
+        internal Health(HttpClient httpClient)
         {
             _httpClient = httpClient;
         }
 
-        public async Task<QueryResult<CatalogService[]>> Service(string service)
+        public async Task<QueryResult<ServiceEntry[]>> Service(string service, string tag, bool passingOnly)
         {
-            using (var response = await _httpClient.GetAsync($"v1/catalog/service/{Uri.EscapeDataString(service)}"))
+            var query = (tag == null ? "" : $"&tag={Uri.EscapeDataString(tag)}") + (passingOnly ? "&passing=1" : "");
+            using (var response = await _httpClient.GetAsync($"v1/health/service/{Uri.EscapeDataString(service)}?{query.TrimStart('&')}"))
             {
                 response.EnsureSuccessStatusCode();
-                return new QueryResult<CatalogService[]>
+                return new QueryResult<ServiceEntry[]>
                 {
                     StatusCode = response.StatusCode,
-                    Response = JsonConvert.DeserializeObject<CatalogService[]>(await response.Content.ReadAsStringAsync())
+                    Response = JsonConvert.DeserializeObject<ServiceEntry[]>(await response.Content.ReadAsStringAsync())
                 };
             }
         }
@@ -123,11 +124,16 @@ namespace Consul
         public T Response { get; set; }
     }
 
-    public class CatalogService
+    public class ServiceEntry
     {
-        public string ServiceAddress { get; set; }
+        public AgentService Service { get; set; }
+    }
 
-        public int ServicePort { get; set; }
+    public class AgentService
+    {
+        public string Address { get; set; }
+
+        public int Port { get; set; }
     }
 
     public class AgentServiceRegistration

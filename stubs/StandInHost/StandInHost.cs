@@ -1,12 +1,14 @@
 // Stand-in host for a Consul agent and an Elasticsearch 7 node, neither of which can be had here.
-// It serves, in memory at one address, the Consul agent and catalog routes and the Elasticsearch REST
+// It serves, in memory at one address, the Consul agent and health routes and the Elasticsearch REST
 // calls that Common.ServiceInfrastructure makes, answered in the shapes that Consul and Elasticsearch 7 use.
+// A service's HTTP check is run when its health is asked for; a TTL check keeps the status of its last pass.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -92,15 +94,22 @@ namespace StandIn
                     return (200, "");
                 case ("PUT", ["v1", "agent", "check", "pass", var checkID]):
                     return PassCheck(checkID, query["note"]);
-                case ("GET", ["v1", "catalog", "service", var serviceName]):
-                    return (200, new JArray(_services.Values
-                        .Where(service => (string)service["Name"] == serviceName)
-                        .Select(service => new JObject
+                case ("GET", ["v1", "health", "service", var serviceName]):
+                    return (200, new JArray(_services
+                        .Where(service => (string)service.Value["Name"] == serviceName)
+                        .Where(service => query["tag"] == null || (service.Value["Tags"]?.Values<string>().Contains(query["tag"]) ?? false))
+                        .Select(service => (service, status: CheckStatus(service.Key)))
+                        .Where(entry => query["passing"] == null || entry.status == "passing")
+                        .Select(entry => new JObject
                         {
-                            ["ServiceID"] = service["ID"],
-                            ["ServiceName"] = service["Name"],
-                            ["ServiceAddress"] = service["Address"],
-                            ["ServicePort"] = service["Port"]
+                            ["Service"] = new JObject
+                            {
+                                ["ID"] = entry.service.Key,
+                                ["Service"] = entry.service.Value["Name"],
+                                ["Address"] = entry.service.Value["Address"] ?? "",
+                                ["Port"] = entry.service.Value["Port"] ?? 0
+                            },
+                            ["Checks"] = new JArray(new JObject { ["ServiceID"] = entry.service.Key, ["Status"] = entry.status })
                         })).ToString());
                 case ("GET", [""]):
                     return (200, new JObject
@@ -153,6 +162,38 @@ namespace StandIn
             check["Status"] = "passing";
             check["Output"] = note ?? "";
             return (200, "");
+        }
+
+        private string CheckStatus(string serviceID)
+        {
+            if (!_checks.TryGetValue($"service:{serviceID}", out var check))
+            {
+                return "passing";
+            }
+            var registered = (JObject)_services[serviceID]["Check"];
+            if (registered["HTTP"]?.Type == JTokenType.String)
+            {
+                var timeout = (string)registered["Timeout"];
+                using (var client = new HttpClient())
+                {
+                    client.Timeout = timeout == null ? TimeSpan.FromSeconds(10) : TimeSpan.FromMilliseconds(long.Parse(timeout.TrimEnd('m', 's')));
+                    try
+                    {
+                        using (var response = client.GetAsync((string)registered["HTTP"]).GetAwaiter().GetResult())
+                        {
+                            check["Status"] = response.IsSuccessStatusCode ? "passing"
+                                : response.StatusCode == HttpStatusCode.TooManyRequests ? "warning" : "critical";
+                            check["Output"] = $"HTTP GET {registered["HTTP"]}: {(int)response.StatusCode}";
+                        }
+                    }
+                    catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException)
+                    {
+                        check["Status"] = "critical";
+                        check["Output"] = exception.Message;
+                    }
+                }
+            }
+            return (string)check["Status"];
         }
 
         private (int, string) CreateIndex(string index, string body)

@@ -26,6 +26,11 @@ namespace Common.ServiceInfrastructure.Tests
                 await service.Registrar.RegisterThisService();
                 Assert.Equal(3, await queryRunner.GetIntResultFromService("orders", "orders", "count", null));
 
+                service.HealthStatus = 503;
+                await Assert.ThrowsAsync<ServiceNotAvailableException>(
+                    () => queryRunner.GetIntResultFromService("orders", "orders", "count", null));
+                service.HealthStatus = 200;
+
                 await service.Registrar.DeregisterThisService();
                 var exception = await Assert.ThrowsAsync<ServiceNotAvailableException>(
                     () => queryRunner.GetIntResultFromService("orders", "orders", "count", null));

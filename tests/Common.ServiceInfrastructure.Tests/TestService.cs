@@ -10,7 +10,7 @@ using StandIn;
 namespace Common.ServiceInfrastructure.Tests
 {
     // A stand-in host and a small HTTP service with its registrar: the service records each request
-    // and answers with the status and reply that the test sets.
+    // and answers with the status and reply that the test sets, and its health route with HealthStatus.
     internal class TestService : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
@@ -42,6 +42,8 @@ namespace Common.ServiceInfrastructure.Tests
 
         public int Status { get; set; } = 200;
 
+        public int HealthStatus { get; set; } = 200;
+
         public string Reply { get; set; } = "";
 
         public List<string> Requests { get; } = new List<string>();
@@ -58,9 +60,13 @@ namespace Common.ServiceInfrastructure.Tests
             {
                 var context = await _listener.GetContextAsync();
                 var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                Requests.Add($"{context.Request.HttpMethod} {context.Request.RawUrl} {body}".TrimEnd());
+                var health = context.Request.RawUrl == "/health";
+                if (!health)
+                {
+                    Requests.Add($"{context.Request.HttpMethod} {context.Request.RawUrl} {body}".TrimEnd());
+                }
                 var bytes = Encoding.UTF8.GetBytes(Reply);
-                context.Response.StatusCode = Status;
+                context.Response.StatusCode = health ? HealthStatus : Status;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }

@@ -26,22 +26,22 @@ namespace Common.ServiceInfrastructure.Service
         {
             using (var client = new ConsulClient(_consulConfiguration))
             {
-                var response = await client.Catalog.Service(serviceName);
-                var enpoint = response?.Response?.FirstOrDefault();
+                var response = await client.Health.Service(serviceName, null, true);
+                var enpoint = response?.Response?.FirstOrDefault()?.Service;
 
                 if (response == null
                     || response.StatusCode != HttpStatusCode.OK
-                    || string.IsNullOrEmpty(enpoint?.ServiceAddress))
+                    || string.IsNullOrEmpty(enpoint?.Address))
                 {
                     throw new ServiceNotAvailableException(serviceName, _consulUri);
                 }
 
-                if (enpoint.ServicePort > 0)
+                if (enpoint.Port > 0)
                 {
-                    return new UriBuilder(enpoint.ServiceAddress).WithPort(enpoint.ServicePort).Uri.AbsoluteUri;
+                    return new UriBuilder(enpoint.Address).WithPort(enpoint.Port).Uri.AbsoluteUri;
                 }
 
-                return enpoint.ServiceAddress;
+                return enpoint.Address;
             }
         }
 

@@ -40,27 +40,31 @@ namespace Common.ServiceInfrastructure.Service
 
             var serviceUri = await _serviceFinder.GetServiceUri(serviceName);
 
-            var httpClient = new HttpClient();
-            httpClient.BaseAddress = serviceUri;
-            httpClient.MaxResponseContentBufferSize = 256000;
-            var uriBuilder = new UriBuilder(serviceUri)
-                .WithPathSegment(routeName)
-                .WithPathSegment(methodName);
-
-            if (!string.IsNullOrEmpty(parameter1))
+            using (var httpClient = new HttpClient())
             {
-                uriBuilder = uriBuilder.WithPathSegment(parameter1);
+                httpClient.BaseAddress = serviceUri;
+                httpClient.MaxResponseContentBufferSize = 256000;
+                var uriBuilder = new UriBuilder(serviceUri)
+                    .WithPathSegment(routeName)
+                    .WithPathSegment(methodName);
+
+                if (!string.IsNullOrEmpty(parameter1))
+                {
+                    uriBuilder = uriBuilder.WithPathSegment(parameter1);
+                }
+
+                if (!string.IsNullOrEmpty(parameter2))
+                {
+                    uriBuilder = uriBuilder.WithPathSegment(parameter2);
+                }
+
+                using (var response = await httpClient.GetAsync(uriBuilder.Uri))
+                {
+                    response.EnsureSuccessStatusCode();
+
+                    jsonResponse = await response.Content.ReadAsStringAsync();
+                }
             }
-
-            if (!string.IsNullOrEmpty(parameter2))
-            {
-                uriBuilder = uriBuilder.WithPathSegment(parameter2);
-            }
-
-            var response = await httpClient.GetAsync(uriBuilder.Uri);
-            response.EnsureSuccessStatusCode();
-
-            jsonResponse = await response.Content.ReadAsStringAsync();
 
             return jsonResponse;
         }
@@ -86,24 +90,30 @@ namespace Common.ServiceInfrastructure.Service
         {
             var serviceUri = await _serviceFinder.GetServiceUri(serviceName);
 
-            var httpClient = new HttpClient();
-            httpClient.BaseAddress = serviceUri;
-            httpClient.MaxResponseContentBufferSize = 256000;
-            var uriBuilder = new UriBuilder(serviceUri)
-                .WithPathSegment(routeName)
-                .WithPathSegment(methodName);
+            using (var httpClient = new HttpClient())
+            {
+                httpClient.BaseAddress = serviceUri;
+                httpClient.MaxResponseContentBufferSize = 256000;
+                var uriBuilder = new UriBuilder(serviceUri)
+                    .WithPathSegment(routeName)
+                    .WithPathSegment(methodName);
 
-            var contentWrapper = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(content));
-            contentWrapper.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                using (var contentWrapper = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(content)))
+                {
+                    contentWrapper.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
 
-            var response = await httpClient.PostAsync(uriBuilder.Uri, contentWrapper);
-            response.EnsureSuccessStatusCode();
+                    using (var response = await httpClient.PostAsync(uriBuilder.Uri, contentWrapper))
+                    {
+                        response.EnsureSuccessStatusCode();
 
-            var byteArray = await response.Content.ReadAsStringAsync();
+                        var byteArray = await response.Content.ReadAsStringAsync();
 
-            var value = JsonConvert.DeserializeObject<TResult>(byteArray);
+                        var value = JsonConvert.DeserializeObject<TResult>(byteArray);
 
-            return value;
+                        return value;
+                    }
+                }
+            }
         }
 
     }

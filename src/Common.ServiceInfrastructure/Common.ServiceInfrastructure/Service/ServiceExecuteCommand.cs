@@ -19,35 +19,42 @@ namespace Common.ServiceInfrastructure.Service
 
         public async Task PostToService(string serviceName, string routeName, string methodName, string content)
         {            
-            var response = await Post(serviceName, routeName, methodName, content);
+            (await Post(serviceName, routeName, methodName, content)).Dispose();
         }
         
         public async Task<TResult> PostToServiceWithResult<TResult>(string serviceName, string routeName, string methodName, string content) where TResult : class
         {
-            var response = await Post(serviceName, routeName, methodName, content);
-            var jsonResponse = await response.Content.ReadAsStringAsync();
-            TResult result = JsonConvert.DeserializeObject<TResult>(jsonResponse);
-            return result;
+            using (var response = await Post(serviceName, routeName, methodName, content))
+            {
+                var jsonResponse = await response.Content.ReadAsStringAsync();
+                TResult result = JsonConvert.DeserializeObject<TResult>(jsonResponse);
+                return result;
+            }
         }
 
         private async Task<HttpResponseMessage> Post(string serviceName, string routeName, string methodName, string content)
         {            
             var serviceUri = await _serviceFinder.GetServiceUri(serviceName);
             
-            var client = new HttpClient();
-            client.BaseAddress = serviceUri;
-            client.MaxResponseContentBufferSize = 256000;
+            using (var client = new HttpClient())
+            {
+                client.BaseAddress = serviceUri;
+                client.MaxResponseContentBufferSize = 256000;
 
-            var fullMethodUri = new UriBuilder(serviceUri)
-                                .WithPathSegment(routeName)
-                                .WithPathSegment(methodName);
+                var fullMethodUri = new UriBuilder(serviceUri)
+                                    .WithPathSegment(routeName)
+                                    .WithPathSegment(methodName);
              
-            var httpMessageContent = new ByteArrayContent(Encoding.UTF8.GetBytes(content));
-            httpMessageContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                using (var httpMessageContent = new ByteArrayContent(Encoding.UTF8.GetBytes(content)))
+                {
+                    httpMessageContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
 
-            var response = await client.PostAsync(fullMethodUri.Uri, httpMessageContent);
-            response.EnsureSuccessStatusCode();
-            return response;
+                    //the response is read into memory before it is returned, so it outlives the client
+                    var response = await client.PostAsync(fullMethodUri.Uri, httpMessageContent);
+                    response.EnsureSuccessStatusCode();
+                    return response;
+                }
+            }
         }
     }
 }
