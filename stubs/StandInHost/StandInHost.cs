@@ -171,7 +171,8 @@ namespace StandIn
                 return "passing";
             }
             var registered = (JObject)_services[serviceID]["Check"];
-            if (registered["HTTP"]?.Type == JTokenType.String)
+            var http = (string)registered["HTTP"];
+            if (http != null)
             {
                 var timeout = (string)registered["Timeout"];
                 using (var client = new HttpClient())
@@ -179,11 +180,11 @@ namespace StandIn
                     client.Timeout = timeout == null ? TimeSpan.FromSeconds(10) : TimeSpan.FromMilliseconds(long.Parse(timeout.TrimEnd('m', 's')));
                     try
                     {
-                        using (var response = client.GetAsync((string)registered["HTTP"]).GetAwaiter().GetResult())
+                        using (var response = client.GetAsync(http).GetAwaiter().GetResult())
                         {
                             check["Status"] = response.IsSuccessStatusCode ? "passing"
                                 : response.StatusCode == HttpStatusCode.TooManyRequests ? "warning" : "critical";
-                            check["Output"] = $"HTTP GET {registered["HTTP"]}: {(int)response.StatusCode}";
+                            check["Output"] = $"HTTP GET {http}: {(int)response.StatusCode}";
                         }
                     }
                     catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException)

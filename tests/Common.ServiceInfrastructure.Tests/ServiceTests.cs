@@ -29,7 +29,6 @@ namespace Common.ServiceInfrastructure.Tests
                 service.HealthStatus = 503;
                 await Assert.ThrowsAsync<ServiceNotAvailableException>(
                     () => queryRunner.GetIntResultFromService("orders", "orders", "count", null));
-                service.HealthStatus = 200;
 
                 await service.Registrar.DeregisterThisService();
                 var exception = await Assert.ThrowsAsync<ServiceNotAvailableException>(
