@@ -16,11 +16,11 @@ namespace Common.ServiceInfrastructure.Logging
         private readonly string _aliasName;
         private readonly TypeFinder _typeFinder;
 
-        public EventLogQuery(string aliasName, Uri elasticSearchUri, Assembly[] _typeLookupAssemblies)
+        public EventLogQuery(string aliasName, Uri elasticSearchUri, Assembly[] typeLookupAssemblies)
         {
             _aliasName = aliasName;
             _connectionSettings = new ConnectionSettings(elasticSearchUri);
-            _typeFinder = new TypeFinder(_typeLookupAssemblies);
+            _typeFinder = new TypeFinder(typeLookupAssemblies);
         }
 
         public async Task<IEnumerable<string>> GetByID(string id, string eventGroupName)

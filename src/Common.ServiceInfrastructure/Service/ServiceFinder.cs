@@ -27,21 +27,21 @@ namespace Common.ServiceInfrastructure.Service
             using (var client = new ConsulClient(_consulConfiguration))
             {
                 var response = await client.Health.Service(serviceName, null, true);
-                var enpoint = response?.Response?.FirstOrDefault()?.Service;
+                var endpoint = response?.Response?.FirstOrDefault()?.Service;
 
                 if (response == null
                     || response.StatusCode != HttpStatusCode.OK
-                    || string.IsNullOrEmpty(enpoint?.Address))
+                    || string.IsNullOrEmpty(endpoint?.Address))
                 {
                     throw new ServiceNotAvailableException(serviceName, _consulUri);
                 }
 
-                if (enpoint.Port > 0)
+                if (endpoint.Port > 0)
                 {
-                    return new UriBuilder(enpoint.Address).WithPort(enpoint.Port).Uri.AbsoluteUri;
+                    return new UriBuilder(endpoint.Address).WithPort(endpoint.Port).Uri.AbsoluteUri;
                 }
 
-                return enpoint.Address;
+                return endpoint.Address;
             }
         }
 

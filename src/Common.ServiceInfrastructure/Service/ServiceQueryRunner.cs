@@ -106,9 +106,9 @@ namespace Common.ServiceInfrastructure.Service
                     {
                         response.EnsureSuccessStatusCode();
 
-                        var byteArray = await response.Content.ReadAsStringAsync();
+                        var jsonResponse = await response.Content.ReadAsStringAsync();
 
-                        var value = JsonConvert.DeserializeObject<TResult>(byteArray);
+                        var value = JsonConvert.DeserializeObject<TResult>(jsonResponse);
 
                         return value;
                     }
