@@ -25,7 +25,7 @@ namespace Common.ServiceInfrastructure.Logging
 
         public async Task<IEnumerable<string>> GetByID(string id, string eventGroupName)
         {
-            var search = new SearchRequest((Indices)eventGroupName)
+            var search = new SearchRequest(eventGroupName)
             {
                 Query = new TermQuery { Field = "ID", Value = id}
             };
@@ -35,7 +35,7 @@ namespace Common.ServiceInfrastructure.Logging
 
         public async Task<IEnumerable<string>> GetByReferenceNumber(string referenceNumber)
         {
-            var search = new SearchRequest((Indices)_aliasName)
+            var search = new SearchRequest(_aliasName)
             {
                 Query = new TermQuery { Field = "referenceNumber", Value = referenceNumber }
             };

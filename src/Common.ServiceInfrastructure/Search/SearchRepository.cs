@@ -65,7 +65,6 @@ namespace Common.ServiceInfrastructure.Search
         public async Task<T> GetSearchableObjectOrDefault<T>(string id) where T : class, new()
         {
             var elastic = new ElasticClient(_connectionSettings);
-            var typeName = typeof (T).FullName;
             var indexName = typeof (T).Name.Underscore().Dasherize();
             var result = await
                 elastic.SearchAsync<T>(

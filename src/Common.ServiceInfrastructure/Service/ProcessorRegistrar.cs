@@ -26,9 +26,9 @@ namespace Common.ServiceInfrastructure.Service
         #region interface methods
         public async Task RegisterThisService(double secondsToDeregisterIfFailing = 0)
         {
-            Console.Write($"Registering service with Consul...");
+            Console.Write("Registering service with Consul...");
             if (secondsToDeregisterIfFailing <= 0)
-                secondsToDeregisterIfFailing = this._timeToLive.TotalSeconds * 3.3; //give a third for any hiccups, and one cycle itself
+                secondsToDeregisterIfFailing = _timeToLive.TotalSeconds * 3.3; //give a third for any hiccups, and one cycle itself
                                 
             using (var client = new ConsulClient(_consulConfiguration))
             {

@@ -27,8 +27,7 @@ namespace Common.ServiceInfrastructure.Service
             using (var response = await Post(serviceName, routeName, methodName, content))
             {
                 var jsonResponse = await response.Content.ReadAsStringAsync();
-                TResult result = JsonConvert.DeserializeObject<TResult>(jsonResponse);
-                return result;
+                return JsonConvert.DeserializeObject<TResult>(jsonResponse);
             }
         }
 

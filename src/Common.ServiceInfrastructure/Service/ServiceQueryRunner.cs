@@ -19,25 +19,19 @@ namespace Common.ServiceInfrastructure.Service
             string methodName, string parameter1, string parameter2 = null) where TResult : class
         {
             var jsonResponse = await GetRawResultFromService(serviceName, routeName, methodName, parameter1, parameter2);
-            var value = JsonConvert.DeserializeObject<TResult>(jsonResponse);
-
-            return value;
+            return JsonConvert.DeserializeObject<TResult>(jsonResponse);
         }
 
         public async Task<int> GetIntResultFromService(string serviceName, string routeName,
             string methodName, string parameter1, string parameter2 = null)
         {
             var jsonResponse = await GetRawResultFromService(serviceName, routeName, methodName, parameter1, parameter2);
-            var value = JsonConvert.DeserializeObject<int>(jsonResponse);
-
-            return value;
+            return JsonConvert.DeserializeObject<int>(jsonResponse);
         }
 
         private async Task<string> GetRawResultFromService(string serviceName, string routeName,
             string methodName, string parameter1, string parameter2)
         {
-            string jsonResponse;
-
             var serviceUri = await _serviceFinder.GetServiceUri(serviceName);
 
             using (var httpClient = new HttpClient())
@@ -62,20 +56,16 @@ namespace Common.ServiceInfrastructure.Service
                 {
                     response.EnsureSuccessStatusCode();
 
-                    jsonResponse = await response.Content.ReadAsStringAsync();
+                    return await response.Content.ReadAsStringAsync();
                 }
             }
-
-            return jsonResponse;
         }
 
         public async Task<List<TResult>> GetEnumerableResultFromService<TResult>(string serviceName, string routeName,
             string methodName, string parameter1, string parameter2 = null) where TResult : class
         {
             var jsonResponse = await GetRawResultFromService(serviceName, routeName, methodName, parameter1, parameter2);
-            var value = JsonConvert.DeserializeObject<List<TResult>>(jsonResponse);
-
-            return value;
+            return JsonConvert.DeserializeObject<List<TResult>>(jsonResponse);
         }
 
         public async Task<TResult> GetResultFromServiceWithComplexParameters<TResult>(string serviceName, string routeName,
@@ -108,9 +98,7 @@ namespace Common.ServiceInfrastructure.Service
 
                         var jsonResponse = await response.Content.ReadAsStringAsync();
 
-                        var value = JsonConvert.DeserializeObject<TResult>(jsonResponse);
-
-                        return value;
+                        return JsonConvert.DeserializeObject<TResult>(jsonResponse);
                     }
                 }
             }
