@@ -44,7 +44,7 @@ namespace Common.ServiceInfrastructure.Service
                     }
                 });
 
-                await Task.Delay(500); //allow time before PingTTL casts service records
+                await Task.Delay(500); //allow time before PassTTL casts service records
 
                 await client.Agent.PassTTL($"service:{_serviceID}", "PASS at registration");
             }
